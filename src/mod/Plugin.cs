@@ -88,7 +88,7 @@ namespace ValheimIngameWiki
             toggleKey = Config.Bind("General", "ToggleKey", new KeyboardShortcut(KeyCode.F7),
                 "Key to open/close the wiki window.");
             var harmony = new Harmony(Guid);
-            harmony.PatchAll(typeof(InputPatches));
+            harmony.CreateClassProcessor(typeof(InputPatches)).Patch();
             TryPatch(harmony, AccessTools.TypeByName("Chat"), "Update", nameof(InputPatches.SkipWhenVisible));
             TryPatch(harmony, AccessTools.TypeByName("ZInput"), "GetMouseScrollWheel",
                 nameof(InputPatches.NoScroll), false);
@@ -133,7 +133,10 @@ namespace ValheimIngameWiki
             if (toggleKey.Value.IsDown())
                 Visible = !Visible;
             if (Visible && Input.GetKeyDown(KeyCode.Escape))
+            {
                 Visible = false;
+                Input.ResetInputAxes();     // the Escape that closes the window must not open the game's menu
+            }
 
             if (Visible && lastEdit >= 0 && Time.unscaledTime - lastEdit > 0.5f)
             {
