@@ -131,14 +131,14 @@ public class WikiTests
         string log = host.Do("click Iron");
         log += host.Until("\"Obtaining\"");
         log += host.Do("click <");
-        log += host.Until("\"The Smelter turns ore into metal bars. It burns coal and takes copper ore or scrap iron.\"");
+        log += host.Until("Label 420,176 \"Smelter\"");
         log += host.Do("click >");
         log += host.Until("\"Obtaining\"");
         Assert.Equal(0, Count(log, "titles=Smelter"));
         Assert.Equal(1, Count(log, "titles=Iron"));
 
         host.Do("click <", "click Copper", "click <");      // opening Copper dropped Iron, ahead of Smelter
-        host.Until("\"The Smelter turns ore into metal bars. It burns coal and takes copper ore or scrap iron.\"");
+        host.Until("Label 420,176 \"Smelter\"");
     }
 
     [Fact]
