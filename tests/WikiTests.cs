@@ -16,14 +16,18 @@ public class WikiTests
 {
     private static readonly string Wiki = Serve();
 
-    private static string Serve()
+    private static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        WikiServer.Server.Start(port);
-        return WikiClient.BaseUrl + "=http://127.0.0.1:" + port;
+        return port;
+    }
+
+    private static string Serve()
+    {
+        return WikiClient.BaseUrl + "=http://127.0.0.1:" + WikiServer.Server.Start(FreePort());
     }
 
     public WikiTests()
@@ -95,7 +99,10 @@ public class WikiTests
     [Fact]
     public void AnUnreachableWikiShowsTheError()
     {
-        Environment.SetEnvironmentVariable("URL_REWRITE", WikiClient.BaseUrl + "=http://127.0.0.1:9");
+        Host host = Searched("smelter");
+        Environment.SetEnvironmentVariable("URL_REWRITE", WikiClient.BaseUrl + "=http://127.0.0.1:" + FreePort());
+        host.Do("click Smelter");
+        Assert.Contains("\"Select a result to read it here.\"", host.Until("Label 96,142 \"Error: Connection refused"));
         Searched("iron", "Label 96,142 \"Error: Connection refused");
     }
 
