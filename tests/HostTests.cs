@@ -92,9 +92,9 @@ public class HostTests
     public void TheXButtonCloses()
     {
         Host host = Play.Start();
-        host.Do("key F7", "click X", "wait 0.1");
-        Assert.Contains("player input yes", host.Do("screen"));
-        Assert.DoesNotContain("Window", host.Do("screen"));
+        string screen = host.Do("key F7", "click X", "wait 0.1", "screen");
+        Assert.Contains("player input yes", screen);
+        Assert.DoesNotContain("Window", screen);
     }
 
     [Fact]
