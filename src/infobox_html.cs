@@ -69,7 +69,7 @@ namespace ValheimIngameWiki
                 walk = delegate (HNode n) {
                     foreach (var k in Kids(n))
                     {
-                        if (k.Tag == "#text" || Ignored(k) || IsInfobox(k)) continue;
+                        if (Ignored(k) || IsInfobox(k)) continue;
                         if (k.Tag.Length == 2 && k.Tag[0] == 'h' && k.Tag[1] >= '1' && k.Tag[1] <= '6')
                         {
                             var sb = new StringBuilder();
@@ -87,12 +87,11 @@ namespace ValheimIngameWiki
                             Newline(text);
                             walk(k);                          // wrappers expose their children
                         }
-                        else if (k.Tag == "div" || k.Tag == "p" || k.Tag == "ul" || k.Tag == "ol" ||
-                                 k.Tag == "dl" || k.Tag == "blockquote" || k.Tag == "figure" ||
-                                 k.Tag == "a" || k.Tag == "span")
+                        else                                  // list items, loose text and inline tags too
                         {
+                            if (BlockTags.Contains(k.Tag)) Newline(text);
                             Extract(k, text, cur.Links);      // inline paragraph: prose + its <a>
-                            Newline(text);
+                            if (BlockTags.Contains(k.Tag)) Newline(text);   // loose text and inline tags run on
                             AddImages(k, cur);
                         }
                     }

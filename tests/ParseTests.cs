@@ -68,7 +68,8 @@ public class ParseTests
             <div class="infobox-root"><div class="infobox-header">Box</div></div>
             <div id="toc" class="toc"><p>Contents</p></div>
             <h2><span class="mw-headline">Iron</span><span class="mw-editsection">[<a href="/w/index.php?title=Iron&amp;action=edit" title="Edit section: Iron">edit</a>]</span></h2>
-            <ul><li>First <a href="/w/Iron" title="Iron">Iron</a></li><li>Then <a href="/w/Swamp" title="Swamp">Swamp</a></li></ul>
+            <ul><li>First <a href="/w/Iron" title="Iron">Iron</a><ul><li>Sub</li></ul></li><li>Then <a href="/w/Swamp" title="Swamp">Swamp</a></li></ul>
+            <div>Loose <b>bold</b> text<p>Para</p></div>
             <h3>Costs</h3>
             <table class="wikitable"><tr><th>Item</th><th>Cost</th></tr><tr><td>Sword</td><td>20</td></tr></table>
             <p><img src="/images/a.png" width="64"><img src="//cdn.example/b.png"><img src="/images/icon.svg"><img src="/images/dot.png" width="16"></p>
@@ -78,7 +79,7 @@ public class ParseTests
             """);
         Assert.Equal(new[] { null, "Iron", "Costs" }, sections.Select(s => s.Heading));
         Assert.Equal(new[] { 0, 2, 3 }, sections.Select(s => s.Level));
-        Assert.Equal(new[] { "Lead about Iron.", "• First Iron\n• Then Swamp" }, sections.Take(2).Select(s => s.Text));
+        Assert.Equal(new[] { "Lead about Iron.", "• First Iron\n• Sub\n• Then Swamp\nLoose bold text\nPara" }, sections.Take(2).Select(s => s.Text));
         Assert.Equal(new[] { "Iron", "Swamp" }, sections.Take(2).Select(s => string.Join(",", s.Links)));
         Assert.Equal(new[] { "Item Cost", "Sword 20" }, sections[2].Tables.Single().Select(r => string.Join(" ", r)));
         Assert.Equal(new[] { "https://valheim.weirdgloop.org/images/a.png", "https://cdn.example/b.png" }, sections[2].Images);
