@@ -503,10 +503,10 @@ namespace ValheimIngameWiki
 
                 // the nested <div class="infobox-*"> form is tried first, then the
                 // <table class="infobox"> form.
-                var dirNode = FindByClass(root, "infobox-root");
-                if (dirNode != null)
+                var divRoot = FindByClass(root, "infobox-root");
+                if (divRoot != null)
                 {
-                    var info = BuildDivInfobox(dirNode, pageTitle);
+                    var info = BuildDivInfobox(divRoot, pageTitle);
                     if (info.Rows.Count > 0) return info;
                 }
 
