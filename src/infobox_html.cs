@@ -133,7 +133,7 @@ namespace ValheimIngameWiki
                 {
                     string src = k.Src;
                     if (src.StartsWith("//")) src = "https:" + src;
-                    else if (src.StartsWith("/")) src = "https://valheim.weirdgloop.org" + src;
+                    else if (src.StartsWith("/")) src = WikiClient.BaseUrl + src;
                     if (src.IndexOf(".svg", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         sec.Images.Contains(src)) continue;
                     sec.Images.Add(src);
