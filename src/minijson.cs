@@ -39,7 +39,7 @@ namespace ValheimIngameWiki
         }
 
         public static double Num(object o, string key, double def = 0) =>
-            (o as Dictionary<string, object>) is Dictionary<string, object> d && d.TryGetValue(key, out object v) && v is double ? (double)v : def;
+            o is Dictionary<string, object> d && d.TryGetValue(key, out object v) && v is double n ? n : def;
 
         static void Ws(string s, ref int i)
         {
