@@ -633,8 +633,8 @@ namespace ValheimIngameWiki
                     padding = new RectOffset(8, 8, 2, 2)
                 };
                 SetBg(Chip, Border(new Color(0.10f, 0.12f, 0.20f), new Color(0.40f, 0.45f, 0.70f)),
-                    Border(new Color(0.16f, 0.20f, 0.33f), new Color(0.83f, 0.62f, 0.25f)),
-                    Border(new Color(0.20f, 0.25f, 0.40f), new Color(0.83f, 0.62f, 0.25f)));
+                    Border(new Color(0.16f, 0.20f, 0.33f), GoldC),
+                    Border(new Color(0.20f, 0.25f, 0.40f), GoldC));
                 SetText(Chip, new Color(0.65f, 0.78f, 1f));
                 Chip.border = new RectOffset(2, 2, 2, 2);
 
@@ -645,17 +645,17 @@ namespace ValheimIngameWiki
                     padding = new RectOffset(8, 8, 6, 6)
                 };
                 SetBg(Input, Border(new Color(0.04f, 0.03f, 0.02f), goldDim),
-                    Border(new Color(0.04f, 0.03f, 0.02f), new Color(0.83f, 0.62f, 0.25f)),
-                    Border(new Color(0.04f, 0.03f, 0.02f), new Color(0.83f, 0.62f, 0.25f)));
+                    Border(new Color(0.04f, 0.03f, 0.02f), GoldC),
+                    Border(new Color(0.04f, 0.03f, 0.02f), GoldC));
                 SetText(Input, Text);
                 Input.border = new RectOffset(2, 2, 2, 2);
 
                 Row = new GUIStyle(GUI.skin.button) { border = new RectOffset(2, 2, 2, 2) };
                 SetBg(Row, Border(new Color(0.16f, 0.12f, 0.08f), new Color(0.25f, 0.18f, 0.09f)),
-                    Border(new Color(0.24f, 0.17f, 0.09f), new Color(0.83f, 0.62f, 0.25f)),
-                    Border(new Color(0.30f, 0.21f, 0.10f), new Color(0.83f, 0.62f, 0.25f)));
+                    Border(new Color(0.24f, 0.17f, 0.09f), GoldC),
+                    Border(new Color(0.30f, 0.21f, 0.10f), GoldC));
                 RowSelected = new GUIStyle(Row);
-                Texture2D sel = Border(new Color(0.28f, 0.20f, 0.09f), new Color(0.83f, 0.62f, 0.25f));
+                Texture2D sel = Border(new Color(0.28f, 0.20f, 0.09f), GoldC);
                 SetBg(RowSelected, sel, sel, sel);
             }
 
