@@ -256,8 +256,8 @@ namespace ValheimIngameWiki
 
             float contentH = 8;
             Texture2D mainImg = Tex(page.ImageUrl);
-            float belowH = 34;
-            contentH += belowH;
+            float titleH = 34;
+            contentH += titleH;
             float imgH = mainImg != null ? Mathf.Min(mainImg.height, 200) : 0;
 
             var sectionHeights = new List<float>();
@@ -274,16 +274,16 @@ namespace ValheimIngameWiki
                 contentH += sh;
             }
             contentH += imgH + 50;
-            if (hasBox) contentH = Mathf.Max(contentH, 8 + belowH + boxHeight + 20);
+            if (hasBox) contentH = Mathf.Max(contentH, 8 + titleH + boxHeight + 20);
 
             Rect view = new Rect(0, 0, r.width - 20, contentH);
             pageScroll = GUI.BeginScrollView(r, pageScroll, view);
 
             float y = 8;
-            GUI.Label(new Rect(14, y, avail - 150, belowH), page.Title, st.PageTitle);
+            GUI.Label(new Rect(14, y, avail - 150, titleH), page.Title, st.PageTitle);
             if (GUI.Button(new Rect(view.width - 150, y + 2, 140, 26), "Open in browser", st.Button))
                 Application.OpenURL(WikiClient.PageUrl(page.Title));
-            y += belowH;
+            y += titleH;
 
             if (hasBox) DrawInfobox(page.Info, 14 + textWidth + 12, y, 250, true);
 
