@@ -563,13 +563,13 @@ namespace ValheimIngameWiki
 
             public Styles()
             {
-                Font land = null;
+                Font averia = null;
                 foreach (Font f in Resources.FindObjectsOfTypeAll<Font>())
-                    if (f.name == "AveriaSerifLibre-Regular") { land = f; break; }
+                    if (f.name == "AveriaSerifLibre-Regular") { averia = f; break; }
                 Font norse = null;
                 foreach (Font f in Resources.FindObjectsOfTypeAll<Font>())
                     if (f.name == "Norse" || f.name == "Norsebold") { norse = f; break; }
-                if (norse == null) norse = land;
+                if (norse == null) norse = averia;
 
                 var bg = new Color(0.07f, 0.05f, 0.035f, 0.96f);
                 var panelC = new Color(0.12f, 0.09f, 0.06f, 0.90f);
@@ -585,16 +585,16 @@ namespace ValheimIngameWiki
 
                 Title = Label(norse, 24, GoldC, FontStyle.Normal);
                 PageTitle = Label(norse, 24, GoldC, FontStyle.Normal);
-                Muted = Label(land, 13, new Color(0.65f, 0.60f, 0.50f), FontStyle.Italic);
-                Centered = Label(land, 16, new Color(0.65f, 0.60f, 0.50f), FontStyle.Italic);
+                Muted = Label(averia, 13, new Color(0.65f, 0.60f, 0.50f), FontStyle.Italic);
+                Centered = Label(averia, 16, new Color(0.65f, 0.60f, 0.50f), FontStyle.Italic);
                 Centered.alignment = TextAnchor.MiddleCenter;
-                Body = Label(land, 15, Text, FontStyle.Normal);
+                Body = Label(averia, 15, Text, FontStyle.Normal);
                 Body.wordWrap = true;
-                Cell = Label(land, 13, Text, FontStyle.Normal);
+                Cell = Label(averia, 13, Text, FontStyle.Normal);
                 Cell.wordWrap = true;
 
                 RowTitle = Label(norse, 16, GoldC, FontStyle.Normal);
-                RowSummary = Label(land, 12, new Color(0.78f, 0.74f, 0.66f), FontStyle.Normal);
+                RowSummary = Label(averia, 12, new Color(0.78f, 0.74f, 0.66f), FontStyle.Normal);
                 RowSummary.wordWrap = true;
                 RowSummary.clipping = TextClipping.Clip;
                 for (int i = 0; i < heads.Length; i++)
@@ -607,7 +607,7 @@ namespace ValheimIngameWiki
                 Button = new GUIStyle(GUI.skin.button)
                 {
                     fontSize = 14,
-                    font = land,
+                    font = averia,
                     alignment = TextAnchor.MiddleCenter
                 };
                 SetBg(Button, Border(new Color(0.20f, 0.14f, 0.08f), goldDim),
@@ -616,20 +616,20 @@ namespace ValheimIngameWiki
                 SetText(Button, Text);
                 Button.border = new RectOffset(2, 2, 2, 2);
 
-                InfoHead = Label(land, 15, new Color(0.10f, 0.05f, 0.02f), FontStyle.Bold);
+                InfoHead = Label(averia, 15, new Color(0.10f, 0.05f, 0.02f), FontStyle.Bold);
                 InfoHead.alignment = TextAnchor.MiddleCenter;
                 InfoHead.wordWrap = true;
-                InfoLabel = Label(land, 13, GoldC, FontStyle.Bold);
+                InfoLabel = Label(averia, 13, GoldC, FontStyle.Bold);
                 InfoLabel.wordWrap = true;
                 InfoLabelC = new GUIStyle(InfoLabel) { alignment = TextAnchor.UpperCenter };
-                InfoValue = Label(land, 13, Text, FontStyle.Normal);
+                InfoValue = Label(averia, 13, Text, FontStyle.Normal);
                 InfoValue.wordWrap = true;
                 InfoValueC = new GUIStyle(InfoValue) { alignment = TextAnchor.UpperCenter };
 
                 Chip = new GUIStyle(GUI.skin.button)
                 {
                     fontSize = 13,
-                    font = land,
+                    font = averia,
                     padding = new RectOffset(8, 8, 2, 2)
                 };
                 SetBg(Chip, Border(new Color(0.10f, 0.12f, 0.20f), new Color(0.40f, 0.45f, 0.70f)),
@@ -641,7 +641,7 @@ namespace ValheimIngameWiki
                 Input = new GUIStyle(GUI.skin.textField)
                 {
                     fontSize = 15,
-                    font = land,
+                    font = averia,
                     padding = new RectOffset(8, 8, 6, 6)
                 };
                 SetBg(Input, Border(new Color(0.04f, 0.03f, 0.02f), goldDim),
