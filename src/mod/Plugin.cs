@@ -230,8 +230,7 @@ namespace ValheimIngameWiki
                     OpenFromSearch(hit.Title);
 
                 Texture2D tex = Tex(hit.ThumbUrl);
-                float tx = row.x + 6;
-                if (tex != null) GUI.DrawTexture(new Rect(tx, row.y + 6, 48, 48), tex, ScaleMode.ScaleToFit);
+                if (tex != null) GUI.DrawTexture(new Rect(row.x + 6, row.y + 6, 48, 48), tex, ScaleMode.ScaleToFit);
                 float tl = row.x + 60;
                 GUI.Label(new Rect(tl, row.y + 2, row.width - 64, 20), hit.Title, st.RowTitle);
                 GUI.Label(new Rect(tl, row.y + 22, row.width - 64, 38), hit.Summary, st.RowSummary);
@@ -411,8 +410,7 @@ namespace ValheimIngameWiki
                     float valW = w - labelW - 18;
                     float lh = st.InfoLabel.CalcHeight(new GUIContent(cell.Label), labelW - 6);
                     float vh = st.InfoValue.CalcHeight(new GUIContent(cell.Value), valW);
-                    float yv = y + 6 + vh;
-                    float extra = Chips(cell.Links, valW, x + labelW + 6, yv, draw, false);
+                    float extra = Chips(cell.Links, valW, x + labelW + 6, y + 6 + vh, draw, false);
                     if (draw)
                     {
                         GUI.Label(new Rect(x + 6, y + 6, labelW - 6, lh), cell.Label, st.InfoLabel);
